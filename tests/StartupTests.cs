@@ -22,6 +22,7 @@ public class StartupTests
         Assert.Same(app, WeldeLixExtension.App);
         Assert.True(File.Exists(GpToolHelper.PytPath));
         Assert.Equal(GpToolHelper.PytPath, Geoprocessor.Toolboxes.Last());
+        Assert.True(File.Exists(Path.Combine(GpToolHelper.ProgramDataDir, "mcp_server", "arcgis_mcp_server.py")));
         foreach (var button in buttons) button.Update();
         Assert.All(buttons, b => Assert.True(b.Enabled));
         Assert.Equal(new[]
