@@ -9,11 +9,11 @@ using Xunit;
 public class UpdateCheckerTests
 {
     [Fact]
-    public void FetchAsync_reads_the_servers_version_record()
+    public async Task FetchAsync_reads_the_servers_version_record()
     {
         var record = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/version.json")));
         var fetch = typeof(UpdateChecker).GetMethod("FetchAsync", BindingFlags.NonPublic | BindingFlags.Static);
-        var info = ((Task<UpdateInfo>)fetch.Invoke(null, null)).GetAwaiter().GetResult();
+        var info = await (Task<UpdateInfo>)fetch.Invoke(null, null);
 
         Assert.True(info.UpdateEnabled);
         Assert.Equal((string)record["version"], info.Version);

@@ -1,7 +1,6 @@
 // Stand-in for ArcMap itself (ESRI.ArcGIS.Framework, ArcMapUI, Desktop.AddIns): the application with
 // its window handle and document, and the host's side of the add-in framework, which ArcMap drives.
 using System.IO;
-using System.Linq;
 using System.Text;
 using ESRI.ArcGIS.Carto;
 

@@ -1,9 +1,8 @@
 // Stand-in for ArcMap's ArcObjects (ESRI.ArcGIS.Carto): maps, layers, bookmarks and the page layout
-// as plain in-memory objects; drawing is not done, so Refresh only counts.
+// as plain in-memory objects; nothing is drawn, so Refresh does nothing.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using ESRI.ArcGIS.Display;
 using ESRI.ArcGIS.Geodatabase;
 using ESRI.ArcGIS.Geometry;
@@ -105,8 +104,7 @@ namespace ESRI.ArcGIS.Carto
     {
         public IEnvelope Extent { get; set; } = new EnvelopeClass();
         public IDisplay ScreenDisplay { get; } = new ScreenDisplay();
-        public int RefreshCount { get; private set; }
-        public void Refresh() => RefreshCount++;
+        public void Refresh() { }
     }
 
     public class MapClass : ViewBase, IMap, IMapBookmarks
@@ -215,14 +213,12 @@ namespace ESRI.ArcGIS.Carto
         public string Name { get; set; }
         public bool Visible { get; set; } = true;
         public short Transparency { get; set; }
-        public string FilePath { get; private set; }
         // The raster's cells are not read, so its extent is unknown.
         public IEnvelope AreaOfInterest { get; } = new EnvelopeClass();
 
         public void CreateFromFilePath(string path)
         {
             if (!File.Exists(path)) throw new FileNotFoundException("Raster not found: " + path, path);
-            FilePath = path;
             Name = Path.GetFileName(path);
         }
     }

@@ -175,16 +175,15 @@ namespace ESRI.ArcGIS.Geodatabase
             if (!string.IsNullOrEmpty(filter?.WhereClause))
             {
                 // The attribute columns go into a DataTable so that its expression engine applies
-                // the where clause; the last column holds the row's position.
+                // the where clause; its rows stand in the order of the records.
                 var table = new DataTable();
                 var columns = Enumerable.Range(0, Fields.FieldCount)
                     .Where(i => Fields.get_Field(i).Type != esriFieldType.esriFieldTypeGeometry).ToList();
                 foreach (int i in columns)
                     table.Columns.Add(Fields.get_Field(i).Name, ClrType(Fields.get_Field(i).Type));
-                table.Columns.Add("\u0001row", typeof(int));
-                for (int r = 0; r < _rows.Count; r++)
-                    table.Rows.Add(columns.Select(i => _rows[r][i]).Concat(new object[] { r }).ToArray());
-                rows = table.Select(filter.WhereClause).Select(dr => _rows[(int)dr["\u0001row"]]).ToList();
+                foreach (object[] record in _rows)
+                    table.Rows.Add(columns.Select(i => record[i]).ToArray());
+                rows = table.Select(filter.WhereClause).Select(dr => _rows[table.Rows.IndexOf(dr)]).ToList();
             }
             return new FeatureCursor(rows.Select(v => (IFeature)new Feature(Fields, v)).ToList());
         }
