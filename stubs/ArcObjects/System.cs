@@ -27,11 +27,5 @@ namespace ESRI.ArcGIS.esriSystem
         public void Add(object element) => _items.Add(element);
     }
 
-    public class VarArrayClass : IVariantArray
-    {
-        private readonly List<object> _items = new List<object>();
-        public int Count => _items.Count;
-        public object get_Element(int index) => _items[index];
-        public void Add(object element) => _items.Add(element);
-    }
+    public class VarArrayClass : ArrayClass, IVariantArray { }
 }
