@@ -1,10 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using ESRI.ArcGIS.ArcMapUI;
 using ESRI.ArcGIS.Carto;
 using ESRI.ArcGIS.Display;
@@ -234,6 +236,28 @@ public class McpServerTests : IDisposable
         Error(Run("get_layers"), "No active map.");
         Error(Run("list_data_frames"), "No MXD document open.");
         Success(Run("get_project_info"));
+    }
+
+    [Fact]
+    public async Task Execute_code_reads_a_script_that_writes_much_to_stderr_without_hanging()
+    {
+        // ArcGIS's Python path is relative under Mono, so a python3 launcher under that name plays it.
+        string cwd = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = _dir;
+        try
+        {
+            // Mono looks the name up as it is, then runs it with its backslashes turned to slashes.
+            Directory.CreateDirectory("C:/Python27/ArcGIS10.8");
+            foreach (string python in new[] { @"C:\Python27\ArcGIS10.8\python.exe", "C:/Python27/ArcGIS10.8/python.exe" })
+                File.WriteAllText(python, "#!/bin/sh\nexec python3 \"$@\"\n");
+            Process.Start("chmod", "-R +x " + _dir).WaitForExit();
+            var execute = typeof(McpServer).GetMethod("ExecuteCode", BindingFlags.NonPublic | BindingFlags.Static);
+            var run = Task.Run(() => (string)execute.Invoke(null, new object[] { "import sys\nsys.stderr.write('x' * 300000)\nprint('done')" }));
+            Assert.Same(run, await Task.WhenAny(run, Task.Delay(30000)));
+            var data = JObject.Parse(await run)["data"];
+            Assert.Equal(("done", 300000), ((string)data["stdout"], ((string)data["stderr"]).Length));
+        }
+        finally { Environment.CurrentDirectory = cwd; }
     }
 
     [Fact]

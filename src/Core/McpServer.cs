@@ -757,13 +757,14 @@ namespace LanviNia.Core
         private static string ExecuteCode(string code)
         {
             const string pythonPath = @"C:\Python27\ArcGIS10.8\python.exe";
+            // Write script to a temp file of its own so multi-line code works correctly and
+            // concurrent requests do not share it
+            string tmp = Path.Combine(Path.GetTempPath(), "weldelix_mcp_exec_" + Guid.NewGuid().ToString("N") + ".py");
             try
             {
                 if (!File.Exists(pythonPath))
                     return Err("Python 2.7 not found at " + pythonPath);
 
-                // Write script to a temp file so multi-line code works correctly
-                string tmp = Path.Combine(Path.GetTempPath(), "weldelix_mcp_exec.py");
                 File.WriteAllText(tmp, code, new System.Text.UTF8Encoding(false));
 
                 var psi = new ProcessStartInfo
@@ -781,14 +782,18 @@ namespace LanviNia.Core
 
                 using (var proc = Process.Start(psi))
                 {
-                    string stdout = proc.StandardOutput.ReadToEnd();
-                    string stderr = proc.StandardError.ReadToEnd();
+                    // Both pipes are read while the script runs, so neither fills up and the
+                    // timeout applies.
+                    Task<string> stdoutRead = proc.StandardOutput.ReadToEndAsync();
+                    Task<string> stderrRead = proc.StandardError.ReadToEndAsync();
 
                     if (!proc.WaitForExit(60000))
                     {
                         proc.Kill();
                         return Err("Script timed out after 60s.");
                     }
+                    string stdout = stdoutRead.Result;
+                    string stderr = stderrRead.Result;
 
                     if (proc.ExitCode != 0)
                         return Err("Script failed:\n" + stderr);
@@ -800,6 +805,7 @@ namespace LanviNia.Core
             {
                 return Err("execute_code failed: " + ex.Message);
             }
+            finally { File.Delete(tmp); }
         }
 
         private static string SelectByAttribute(string layerName, string whereClause, string selType)
