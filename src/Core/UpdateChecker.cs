@@ -138,8 +138,8 @@ namespace LanviNia.Core
 
         private static string JsonString(string json, string key)
         {
-            var m = Regex.Match(json, @"""" + Regex.Escape(key) + @"""" + @"\s*:\s*""([^""]+)""");
-            return m.Success ? m.Groups[1].Value : "";
+            var m = Regex.Match(json, @"""" + Regex.Escape(key) + @"""" + @"\s*:\s*""((?:[^""\\]|\\.)*)""");
+            return m.Success ? Newtonsoft.Json.JsonConvert.DeserializeObject<string>("\"" + m.Groups[1].Value + "\"") : "";
         }
 
         private static bool JsonBool(string json, string key)
