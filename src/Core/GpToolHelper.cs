@@ -68,11 +68,13 @@ namespace LanviNia.Core
                 }
 
                 // Add toolbox to this session
+                bool added = false;
                 try
                 {
                     Logger.Log("Calling gp.AddToolbox...");
                     var gp = new Geoprocessor();
                     gp.AddToolbox(pyt);
+                    added = true;
                     Logger.Log("gp.AddToolbox OK");
                 }
                 catch (Exception ex)
@@ -90,7 +92,8 @@ namespace LanviNia.Core
                     string group   = GetGroupName(toolName);
                     string caption = GetCaption(toolName);
                     MessageBox.Show(
-                        "The WeldeLix Tools toolbox has been added to ArcToolbox.\n\n" +
+                        (added ? "The WeldeLix Tools toolbox has been added to ArcToolbox.\n\n"
+                               : "The WeldeLix Tools toolbox could not be added; add it to ArcToolbox from:\n" + pyt + "\n\n") +
                         "To open the tool:\n" +
                         "  Geoprocessing → ArcToolbox Window\n" +
                         "  → WeldeLix Tools → " + group + "\n" +
