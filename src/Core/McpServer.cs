@@ -37,8 +37,8 @@ namespace LanviNia.Core
         {
             if (IsRunning) return;
             _cts = new CancellationTokenSource();
-            _ = Task.Run(() => ServerLoop(_cts.Token, port));
             IsRunning = true;
+            _ = Task.Run(() => ServerLoop(_cts.Token, port));
             Logger.Log($"McpServer started on port {port}");
         }
 
@@ -66,7 +66,13 @@ namespace LanviNia.Core
                     _ = Task.Run(() => HandleClient(client), ct);
                 }
             }
-            catch (SocketException) { /* stopped */ }
+            catch (SocketException ex)
+            {
+                // Stopped, or the port could not be bound: then the server is not running.
+                if (ct.IsCancellationRequested) return;
+                IsRunning = false;
+                Logger.Log("McpServer failed on port " + port, ex);
+            }
         }
 
         private static async Task HandleClient(TcpClient client)
