@@ -271,6 +271,7 @@ public class McpServerTests : IDisposable
         var button = new McpServerCmd();
         McpServer.Start(port);
         Assert.True(McpServer.IsRunning);
+        Assert.NotEmpty(File.ReadAllText(McpServer.TokenPath(port)));
         button.Update();
         Assert.Equal("Stop MCP Server", button.Caption);
         using (var client = new TcpClient())

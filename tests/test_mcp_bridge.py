@@ -6,6 +6,7 @@ import re
 import socket
 import subprocess
 import sys
+import tempfile
 import threading
 import unittest
 
@@ -15,10 +16,17 @@ with open(os.path.join(ROOT, "src", "Core", "McpServer.cs")) as source:
     COMMANDS = set(re.findall(r'case "(\w+)":', source.read())) | {"execute_code"}
 
 
-def converse(port, *requests):
+def converse(port, *requests, token=None):
+    """Runs the bridge with this user's local application data in a folder of its own, holding the
+    add-in's token for the port when one is given."""
     lines = "".join(json.dumps(dict(r, jsonrpc="2.0")) + "\n" for r in requests)
-    done = subprocess.run([sys.executable, BRIDGE, "--port", str(port)], input=lines,
-                          capture_output=True, text=True, timeout=30)
+    with tempfile.TemporaryDirectory() as appdata:
+        if token:
+            os.makedirs(os.path.join(appdata, "WeldeLixMTools"))
+            with open(os.path.join(appdata, "WeldeLixMTools", "mcp_token_%d" % port), "w") as f:
+                f.write(token)
+        done = subprocess.run([sys.executable, BRIDGE, "--port", str(port)], input=lines, capture_output=True,
+                              text=True, timeout=30, env=dict(os.environ, LOCALAPPDATA=appdata))
     return [json.loads(line) for line in done.stdout.splitlines()]
 
 
@@ -38,7 +46,8 @@ class BridgeTests(unittest.TestCase):
                            {"id": 1, "method": "initialize", "params": {"protocolVersion": "2025-03-26"}},
                            {"method": "notifications/initialized"},
                            {"id": 2, "method": "tools/list"},
-                           {"id": 3, "method": "tools/call", "params": {"name": "remove_layer", "arguments": {"name": "roads"}}})
+                           {"id": 3, "method": "tools/call", "params": {"name": "remove_layer", "arguments": {"name": "roads"}}},
+                           token="s3cret")
         listener.close()
 
         self.assertEqual([1, 2, 3], [r["id"] for r in replies])
@@ -49,7 +58,7 @@ class BridgeTests(unittest.TestCase):
         self.assertEqual("boolean", tools["set_layer_visibility"]["properties"]["visible"]["type"])
         self.assertEqual(1, len(received))
         self.assertTrue(received[0].endswith("\n"))
-        self.assertEqual({"command": "remove_layer", "params": {"name": "roads"}}, json.loads(received[0]))
+        self.assertEqual({"command": "remove_layer", "params": {"name": "roads"}, "token": "s3cret"}, json.loads(received[0]))
         self.assertEqual({"content": [{"type": "text", "text": '{"status":"success","message":"Layer \'roads\' removed."}'}],
                           "isError": False}, replies[2]["result"])
 
@@ -59,7 +68,7 @@ class BridgeTests(unittest.TestCase):
         replies = converse(port,
                            {"id": 1, "method": "tools/call", "params": {"name": "ping"}},
                            {"id": 2, "method": "tools/call", "params": {"name": "fly_to_moon"}},
-                           {"id": 3, "method": "resources/list"})
+                           {"id": 3, "method": "resources/list"}, token="s3cret")
         self.assertTrue(replies[0]["result"]["isError"])
         self.assertIn("not reachable on port %d" % port, replies[0]["result"]["content"][0]["text"])
         self.assertEqual((-32602, -32601), (replies[1]["error"]["code"], replies[2]["error"]["code"]))

@@ -25,7 +25,15 @@ namespace LanviNia.Core
         private static TcpListener _listener;
         private static CancellationTokenSource _cts;
         private static Dispatcher _uiDispatcher;
+        private static string _token;
         public const int DefaultPort = 27173;
+
+        /// <summary>
+        /// This user's file holding the token that every request on the port must carry; the
+        /// bridge reads it from there.
+        /// </summary>
+        internal static string TokenPath(int port) => Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WeldeLixMTools", "mcp_token_" + port);
         public static bool IsRunning { get; private set; }
 
         internal static void Initialize(Dispatcher d)
@@ -37,6 +45,11 @@ namespace LanviNia.Core
         {
             if (IsRunning) return;
             _cts = new CancellationTokenSource();
+            var secret = new byte[32];
+            using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(secret);
+            _token = Convert.ToBase64String(secret);
+            Directory.CreateDirectory(Path.GetDirectoryName(TokenPath(port)));
+            File.WriteAllText(TokenPath(port), _token);
             IsRunning = true;
             _ = Task.Run(() => ServerLoop(_cts.Token, port));
             Logger.Log($"McpServer started on port {port}");
@@ -94,8 +107,11 @@ namespace LanviNia.Core
                         string cmd = req["command"]?.ToString() ?? "";
                         JObject p = req["params"] as JObject ?? new JObject();
 
+                        // Only a client that read this user's token file may send commands.
+                        if (req["token"]?.ToString() != _token)
+                            response = Err("Missing or wrong token.");
                         // execute_code runs Python on the background thread
-                        if (cmd == "execute_code")
+                        else if (cmd == "execute_code")
                         {
                             string code = p["code"]?.ToString();
                             response = string.IsNullOrEmpty(code)

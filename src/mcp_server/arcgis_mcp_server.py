@@ -6,13 +6,18 @@
 
 Run it from the add-in's mcp_server folder with:  uv run arcgis_mcp_server.py [--port PORT]
 Each tool call goes to the add-in's MCP server on 127.0.0.1 (port 27173 unless given) as one JSON
-line {"command", "params"}, and the add-in's one-line JSON answer comes back as the tool's result.
+line {"command", "params", "token"}, and the add-in's one-line JSON answer comes back as the tool's
+result. The token is the one the add-in wrote for this port, at its start, to this user's
+WeldeLixMTools folder in the local application data.
 """
 import json
+import os
 import socket
 import sys
 
 PORT = int(sys.argv[sys.argv.index("--port") + 1]) if "--port" in sys.argv else 27173
+TOKEN_FILE = os.path.join(os.environ.get("LOCALAPPDATA") or os.path.expanduser("~/.local/share"),
+                          "WeldeLixMTools", "mcp_token_%d" % PORT)
 
 # name: (description, parameters); a parameter is name:type, and a trailing ! makes it required.
 TOOLS = {
@@ -70,8 +75,10 @@ def tool_list():
 
 def call_addin(command, params):
     """Sends one command line to the add-in and returns its answer line."""
+    with open(TOKEN_FILE) as f:
+        token = f.read().strip()
     with socket.create_connection(("127.0.0.1", PORT), timeout=120) as conn:
-        conn.sendall((json.dumps({"command": command, "params": params}) + "\n").encode("utf-8"))
+        conn.sendall((json.dumps({"command": command, "params": params, "token": token}) + "\n").encode("utf-8"))
         answer = b""
         while not answer.endswith(b"\n"):
             chunk = conn.recv(65536)
