@@ -287,5 +287,6 @@ public class McpServerTests : IDisposable
         var again = new TcpListener(IPAddress.Loopback, port);
         again.Start();
         again.Stop();
+        File.Delete(McpServer.TokenPath(port));
     }
 }
