@@ -78,9 +78,8 @@ namespace LanviNia.Core
 
         private static async Task<UpdateInfo> FetchAsync()
         {
-            // GetDirectAsync here is synchronous despite its name, so it is wrapped in Task.Run to
-            // run off the caller.
-            string body = await Task.Run(() => GetDirectAsync(VERSION_URL, 8));
+            // GetDirect is synchronous, so it is wrapped in Task.Run to run off the caller.
+            string body = await Task.Run(() => GetDirect(VERSION_URL, 8));
             if (!JsonBool(body, "update_enabled")) return null;
             return new UpdateInfo
             {
@@ -94,7 +93,7 @@ namespace LanviNia.Core
             };
         }
 
-        private static string GetDirectAsync(string url, int timeoutSec)
+        private static string GetDirect(string url, int timeoutSec)
         {
             var uri = new Uri(url);
             using var tcp = new TcpClient();
