@@ -391,11 +391,11 @@ namespace LanviNia.Core
                             {
                                 var fl = lyr as IFeatureLayer;
                                 if (fl?.FeatureClass == null) return Err($"Layer '{lName}' is not a feature layer.");
-                                IFields fc = fl.FeatureClass.Fields;
+                                IFields classFields = fl.FeatureClass.Fields;
                                 var fields = new List<object>();
-                                for (int f = 0; f < fc.FieldCount; f++)
+                                for (int f = 0; f < classFields.FieldCount; f++)
                                 {
-                                    IField fld = fc.get_Field(f);
+                                    IField fld = classFields.get_Field(f);
                                     fields.Add(new { name = fld.Name, alias = fld.AliasName, type = fld.Type.ToString(), length = fld.Length });
                                 }
                                 return Ok(new { layerName = lName, geometryType = fl.FeatureClass.ShapeType.ToString(), fields });
