@@ -192,7 +192,7 @@ namespace LanviNia
                 Text = "Port (default 27173):",
                 Margin = new System.Windows.Thickness(0,0,0,6) });
             var txtPort = new System.Windows.Controls.TextBox {
-                Text = "27173", Padding = new System.Windows.Thickness(3) };
+                Text = McpServer.DefaultPort.ToString(), Padding = new System.Windows.Thickness(3) };
             panel.Children.Add(txtPort);
             var btnStart = new System.Windows.Controls.Button {
                 Content = "Start Server", Width = 110, Height = 26,
