@@ -48,8 +48,9 @@ namespace LanviNia.Core
             var secret = new byte[32];
             using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) rng.GetBytes(secret);
             _token = Convert.ToBase64String(secret);
-            Directory.CreateDirectory(Path.GetDirectoryName(TokenPath(port)));
-            File.WriteAllText(TokenPath(port), _token);
+            string tokenPath = TokenPath(port);
+            Directory.CreateDirectory(Path.GetDirectoryName(tokenPath));
+            File.WriteAllText(tokenPath, _token);
             IsRunning = true;
             _ = Task.Run(() => ServerLoop(_cts.Token, port));
             Logger.Log($"McpServer started on port {port}");
